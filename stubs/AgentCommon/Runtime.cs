@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Thycotic.Agent.Common.Configuration;
+using Thycotic.Agent.Common.Service;
 
 namespace Thycotic.Agent.Common.Runtime
 {
@@ -20,6 +22,8 @@ namespace Thycotic.Agent.Common.Runtime
                 DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AgentData");
             Directory.CreateDirectory(DataFolder);
             Name = name;
+            ServiceLocation.Register<ILocalConfigurationManager>(new LocalConfigurationManager());
+            ServiceLocation.Register<IServiceControl>(new ServiceControl());
         }
 
         public static void Shutdown()
