@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Thycotic.Agent.Common.ClientItems;
 using Thycotic.Agent.Common.Configuration;
 using Thycotic.Agent.Common.Service;
 
@@ -24,6 +25,7 @@ namespace Thycotic.Agent.Common.Runtime
             Name = name;
             ServiceLocation.Register<ILocalConfigurationManager>(new LocalConfigurationManager());
             ServiceLocation.Register<IServiceControl>(new ServiceControl());
+            ServiceLocation.Register<IClientItemManager>(new ClientItemManager());
         }
 
         public static void Shutdown()

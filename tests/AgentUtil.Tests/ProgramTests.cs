@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
+using Arellia.Data.Contracts.Agent.ClientItems;
+using Arellia.Data.Contracts.Agent.Constants;
 using Arellia.Diagnostics;
 using Xunit;
 
@@ -41,7 +43,7 @@ namespace AgentUtil.Tests
             {
                 Console.SetOut(console);
             }
-            return output.ToString();
+            return output.ToString().Replace(Environment.NewLine, "\n");
         }
 
         private string Read(string fileName)
@@ -54,6 +56,22 @@ namespace AgentUtil.Tests
             return JsonSerializer.Deserialize<Dictionary<string, string>>(Read("agentconfig.json"));
         }
 
+        /// <summary>
+        /// Lays out the management server's stand-in folder offering these items; returns its address.
+        /// </summary>
+        private string Server(params ClientItem[] items)
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(dataFolder, "tms")).FullName;
+            File.WriteAllText(Path.Combine(folder, "clientitems.json"), JsonSerializer.Serialize(items));
+            return new Uri(folder + "/").AbsoluteUri;
+        }
+
+        private static ClientItem Item(Guid typeId, string name)
+        {
+            var contract = name == null ? null : new ClientItemContract { Name = name };
+            return new ClientItem { ItemId = Guid.NewGuid(), ItemTypeId = typeId, Version = 1, InnerContract = contract };
+        }
+
         [Fact]
         public void NoOrUnknownCommandShowsUsage()
         {
@@ -63,14 +81,14 @@ namespace AgentUtil.Tests
 
             string unknown = Run("nosuchcommand");
             Assert.StartsWith("Use one of the following commands:", unknown);
-            Assert.EndsWith("\tdisableverboselogging" + Environment.NewLine, unknown);
+            Assert.EndsWith("\tdisableverboselogging\n", unknown);
         }
 
         [Fact]
         public void SetTmsServerStoresAddressAndInstallCode()
         {
             string line = "Setting tmsBaseUrl to \"https://tms.example.test/Tms/\".";
-            Assert.Equal(line + Environment.NewLine, Run("settmsserver", "-serverUri", "https://tms.example.test/Tms", "-installCode", "ABC12"));
+            Assert.Equal(line + "\n", Run("settmsserver", "-serverUri", "https://tms.example.test/Tms", "-installCode", "ABC12"));
             Assert.Equal("https://tms.example.test/Tms/", AgentConfig()["tmsBaseUrl"]);
             Assert.Equal("ABC12", AgentConfig()["installCode"]);
             Assert.Contains(line, Read("agentutil.log"));
@@ -102,12 +120,12 @@ namespace AgentUtil.Tests
         [Fact]
         public void StopStartRestartControlTheService()
         {
-            Assert.Equal("Stopping agent service...\nAgent service stopped.\n", Run("stop").Replace(Environment.NewLine, "\n"));
+            Assert.Equal("Stopping agent service...\nAgent service stopped.\n", Run("stop"));
             Assert.Equal("stopped", Read("agentservice.state"));
-            Assert.EndsWith("Agent service started." + Environment.NewLine, Run("start"));
+            Assert.EndsWith("Agent service started.\n", Run("start"));
             Assert.Equal("running", Read("agentservice.state"));
             Run("stop");
-            Assert.EndsWith("Agent service restarted." + Environment.NewLine, Run("restart"));
+            Assert.EndsWith("Agent service restarted.\n", Run("restart"));
             Assert.Equal("running", Read("agentservice.state"));
         }
 
@@ -116,14 +134,65 @@ namespace AgentUtil.Tests
         {
             var mask = TraceEventType.Critical | TraceEventType.Error | TraceEventType.Warning | TraceEventType.Information;
             Run("stop");
-            Assert.EndsWith("Agent service restarted." + Environment.NewLine, Run("enableverboselogging"));
+            Assert.EndsWith("Agent service restarted.\n", Run("enableverboselogging"));
             Assert.Equal(mask | TraceEventType.Verbose, Enum.Parse<TraceEventType>(AgentConfig()["logIncludeTypeMask"]));
             Assert.Equal("running", Read("agentservice.state"));
 
             Run("stop");
-            Assert.EndsWith("Agent service restarted." + Environment.NewLine, Run("disableverboselogging"));
+            Assert.EndsWith("Agent service restarted.\n", Run("disableverboselogging"));
             Assert.Equal(mask, Enum.Parse<TraceEventType>(AgentConfig()["logIncludeTypeMask"]));
             Assert.Equal("running", Read("agentservice.state"));
+        }
+
+        [Fact]
+        public void UpdateClientItemsAddsThenUpdatesTheServersItems()
+        {
+            ClientItem policy = Item(ClientItemTypes.AgentPolicyId, "Policy A");
+            ClientItem command = Item(ClientItemTypes.ClientCommandId, "Command B");
+            ClientItem filter = Item(ClientItemTypes.FileFilter, "Filter C");
+            ClientItem unreadable = Item(ClientItemTypes.ApplicationAction, null);
+            Run("settmsserver", "-serverUri", Server(policy, command, filter, unreadable));
+
+            string progress = "Updating policy client items...\nUpdating unknown client items...\nUpdating client items...\n\n";
+            string output = Run("updateclientitems");
+            Assert.StartsWith(progress, output);
+            Assert.Contains($"Added client item \"Command B\" ({command.ItemId})", output);
+            Assert.Contains($"Added client item \"unknown\" ({unreadable.ItemId})", output);
+            Assert.EndsWith($"\n\nAdded policy \"Policy A\" ({policy.ItemId})\n", output);
+            Assert.DoesNotContain("client item \"Policy A\"", output);
+
+            Assert.Equal(progress + "\n", Run("updateclientitems"));
+
+            policy.Version = 2;
+            filter.Version = 2;
+            Server(policy, command, filter, unreadable);
+            Assert.Equal(progress + $"\nUpdated client item \"Filter C\" ({filter.ItemId})\n\n\nUpdated policy \"Policy A\" ({policy.ItemId})\n", Run("updateclientitems"));
+        }
+
+        [Fact]
+        public void UpdateClientItemsReportsStoppedServiceAndUnreachableServer()
+        {
+            Run("settmsserver", "-serverUri", Server(Item(ClientItemTypes.AgentPolicyId, "Policy A")));
+            Run("stop");
+            Assert.EndsWith("\nUnable to connect to update client items.\n", Run("updateclientitems"));
+
+            Run("start");
+            Run("settmsserver", "-serverUri", "https://tms.example.test/Tms/");
+            Assert.EndsWith("\nError updating client items: The management server \"https://tms.example.test/Tms/\" can't be reached.\n", Run("updateclientitems"));
+            Assert.False(File.Exists(Path.Combine(dataFolder, "clientitems.json")));
+        }
+
+        [Fact]
+        public void ClientItemSummaryCountsAndListsHeldItems()
+        {
+            string counts = "0 agent commands\n{0} agent policies\n0 policy actions\n{0} policy filters\n0 provisioned resources\n";
+            Assert.Equal(string.Format(counts, 0), Run("clientitemsummary"));
+
+            ClientItem policy = Item(ClientItemTypes.AgentPolicyId, "Policy A");
+            ClientItem filter = Item(ClientItemTypes.FileFilter, "Filter C");
+            Run("settmsserver", "-serverUri", Server(policy, filter));
+            Run("updateclientitems");
+            Assert.Equal(string.Format(counts, 1) + $"\nAgent Policy\t{policy.ItemId}\tPolicy A\n\nFile Filter\t{filter.ItemId}\tFilter C\n", Run("clientitemsummary"));
         }
     }
 }
