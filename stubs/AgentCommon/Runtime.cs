@@ -2,9 +2,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
+using Thycotic.Agent.Common.Agents;
 using Thycotic.Agent.Common.ClientItems;
 using Thycotic.Agent.Common.Configuration;
 using Thycotic.Agent.Common.Service;
+using Thycotic.Agent.Common.TaskScheduler;
 
 namespace Thycotic.Agent.Common.Runtime
 {
@@ -26,6 +29,8 @@ namespace Thycotic.Agent.Common.Runtime
             ServiceLocation.Register<ILocalConfigurationManager>(new LocalConfigurationManager());
             ServiceLocation.Register<IServiceControl>(new ServiceControl());
             ServiceLocation.Register<IClientItemManager>(new ClientItemManager());
+            ServiceLocation.Register<IAgentController>(new AgentController());
+            ServiceLocation.Register<IScheduleProcessor>(new ScheduleProcessor());
         }
 
         public static void Shutdown()
@@ -38,6 +43,14 @@ namespace Thycotic.Agent.Common.Runtime
         internal static string PathOf(string fileName)
         {
             return Path.Combine(DataFolder, fileName);
+        }
+
+        /// <summary>
+        /// Appends the request as one JSON line to the file, for requests meant for the agent service.
+        /// </summary>
+        internal static void Record(string fileName, object request)
+        {
+            File.AppendAllText(PathOf(fileName), JsonSerializer.Serialize(request) + Environment.NewLine);
         }
     }
 

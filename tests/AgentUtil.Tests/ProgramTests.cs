@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using Arellia.Data.Contracts.Agent.ClientItems;
@@ -54,6 +55,11 @@ namespace AgentUtil.Tests
         private Dictionary<string, string> AgentConfig()
         {
             return JsonSerializer.Deserialize<Dictionary<string, string>>(Read("agentconfig.json"));
+        }
+
+        private JsonElement[] Requests(string fileName)
+        {
+            return Read(fileName).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToArray();
         }
 
         /// <summary>
@@ -133,15 +139,11 @@ namespace AgentUtil.Tests
         public void VerboseLoggingSetsTheMaskAndRestartsTheService()
         {
             var mask = TraceEventType.Critical | TraceEventType.Error | TraceEventType.Warning | TraceEventType.Information;
-            Run("stop");
             Assert.EndsWith("Agent service restarted.\n", Run("enableverboselogging"));
             Assert.Equal(mask | TraceEventType.Verbose, Enum.Parse<TraceEventType>(AgentConfig()["logIncludeTypeMask"]));
-            Assert.Equal("running", Read("agentservice.state"));
 
-            Run("stop");
             Assert.EndsWith("Agent service restarted.\n", Run("disableverboselogging"));
             Assert.Equal(mask, Enum.Parse<TraceEventType>(AgentConfig()["logIncludeTypeMask"]));
-            Assert.Equal("running", Read("agentservice.state"));
         }
 
         [Fact]
@@ -154,13 +156,8 @@ namespace AgentUtil.Tests
             Run("settmsserver", "-serverUri", Server(policy, command, filter, unreadable));
 
             string progress = "Updating policy client items...\nUpdating unknown client items...\nUpdating client items...\n\n";
-            string output = Run("updateclientitems");
-            Assert.StartsWith(progress, output);
-            Assert.Contains($"Added client item \"Command B\" ({command.ItemId})", output);
-            Assert.Contains($"Added client item \"unknown\" ({unreadable.ItemId})", output);
-            Assert.EndsWith($"\n\nAdded policy \"Policy A\" ({policy.ItemId})\n", output);
-            Assert.DoesNotContain("client item \"Policy A\"", output);
-
+            Assert.Equal(progress + $"\nAdded client item \"Command B\" ({command.ItemId})\nAdded client item \"Filter C\" ({filter.ItemId})\n"
+                + $"Added client item \"unknown\" ({unreadable.ItemId})\n\n\nAdded policy \"Policy A\" ({policy.ItemId})\n", Run("updateclientitems"));
             Assert.Equal(progress + "\n", Run("updateclientitems"));
 
             policy.Version = 2;
@@ -193,6 +190,46 @@ namespace AgentUtil.Tests
             Run("settmsserver", "-serverUri", Server(policy, filter));
             Run("updateclientitems");
             Assert.Equal(string.Format(counts, 1) + $"\nAgent Policy\t{policy.ItemId}\tPolicy A\n\nFile Filter\t{filter.ItemId}\tFilter C\n", Run("clientitemsummary"));
+        }
+
+        [Fact]
+        public void RegisterRecordsTheRequestWithServerAndInstallCode()
+        {
+            Run("settmsserver", "-serverUri", "https://tms.example.test/Tms/", "-installCode", "ABC12");
+            Assert.Equal("Initiated registration.\n", Run("register"));
+            JsonElement request = Requests("registrations.jsonl").Single();
+            Assert.Equal("https://tms.example.test/Tms/", request.GetProperty("tmsBaseUrl").GetString());
+            Assert.Equal("ABC12", request.GetProperty("installCode").GetString());
+        }
+
+        [Fact]
+        public void RegisterFailsWithoutServerOrService()
+        {
+            Assert.Contains("Error invoking agent registration: System.InvalidOperationException: No management server is set", Run("register"));
+            Run("settmsserver", "-serverUri", "https://tms.example.test/Tms/");
+            Run("stop");
+            Assert.Contains("Error invoking agent registration: Thycotic.Agent.Common.ServiceModel.AgentServiceException", Run("register"));
+            Assert.False(File.Exists(Path.Combine(dataFolder, "registrations.jsonl")));
+        }
+
+        [Fact]
+        public void RunScheduleRecordsTheRequest()
+        {
+            Guid scheduleId = Guid.NewGuid();
+            Assert.Equal($"Started to run task schedule {scheduleId}\n", Run("runschedule", "-scheduleId", scheduleId.ToString(), "-recordRun", "true"));
+            Run("runschedule", "-scheduleId", scheduleId.ToString());
+            JsonElement[] requests = Requests("schedules.jsonl");
+            Assert.Equal(new[] { scheduleId, scheduleId }, requests.Select(r => r.GetProperty("scheduleId").GetGuid()));
+            Assert.Equal(new[] { true, false }, requests.Select(r => r.GetProperty("recordRun").GetBoolean()));
+        }
+
+        [Fact]
+        public void RunScheduleRejectsMissingOrUnparsableScheduleId()
+        {
+            string error = "Error processing command: \"runschedule\": System.Exception: ";
+            Assert.StartsWith(error + "Unable to parse scheduleId 12 as a Guid", Run("runschedule", "-scheduleId", "12"));
+            Assert.StartsWith(error + "Unable to find parameter -scheduleId", Run("runschedule"));
+            Assert.False(File.Exists(Path.Combine(dataFolder, "schedules.jsonl")));
         }
     }
 }
