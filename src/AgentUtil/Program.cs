@@ -234,22 +234,22 @@ namespace AgentUtil
                 var updatedUnknownItems = manager.UpdateUnknownClientItems();
 
                 Console.WriteLine("Updating client items...");
-                var updatedItems = manager.UpdateClientItems();
+                var updatedClientItems = manager.UpdateClientItems();
 
                 Console.WriteLine(string.Empty);
                 // Unknown and regular item results are reported together; policy results are
                 // printed in their own block below.
-                var updateResult = updatedUnknownItems.Values.Concat(updatedItems.Values);
+                var updateResult = updatedUnknownItems.Values.Concat(updatedClientItems.Values);
                 var addedItems = OfType(updateResult, ClientItemUpdateResultType.Added);
-                var updatedItems1 = OfType(updateResult, ClientItemUpdateResultType.Updated);
+                var updatedItems = OfType(updateResult, ClientItemUpdateResultType.Updated);
                 WriteConsole("Added client item \"{0}\" ({1})", addedItems);
-                WriteConsole("Updated client item \"{0}\" ({1})", updatedItems1);
+                WriteConsole("Updated client item \"{0}\" ({1})", updatedItems);
 
                 addedItems = OfType(updatedPolicyItems.Values, ClientItemUpdateResultType.Added);
-                updatedItems1 = OfType(updatedPolicyItems.Values, ClientItemUpdateResultType.Updated);
+                updatedItems = OfType(updatedPolicyItems.Values, ClientItemUpdateResultType.Updated);
                 Console.WriteLine(string.Empty);
                 WriteConsole("Added policy \"{0}\" ({1})", addedItems);
-                WriteConsole("Updated policy \"{0}\" ({1})", updatedItems1);
+                WriteConsole("Updated policy \"{0}\" ({1})", updatedItems);
             }
             catch (AgentServiceException)
             {
